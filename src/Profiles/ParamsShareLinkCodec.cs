@@ -231,7 +231,7 @@ public static class ParamsShareLinkCodec
         return updates.Count;
     }
 
-    private static bool TryParseParamLine(
+    internal static bool TryParseParamLine(
         string line,
         out string key,
         out string value,

@@ -274,7 +274,7 @@ public sealed class GainController
                 {
                     // RecomputeDerived_NoLock has just configured the meter with reset, so this
                     // second call without reset follows it.
-                    _lufsMeter.Configure(_momentaryWindowMs, _shortTermWindowMs, _lufsStepWindowMs, reset: false);
+                    _lufsMeter.Configure(_momentaryWindowMs, _shortTermWindowMs, _lufsStepWindowMs, preserveHistory: true);
                 }
             }
 
@@ -589,7 +589,7 @@ public sealed class GainController
         // Full recovery from zero to unity gain takes the release time. Example: 48000 Hz and 50
         // ms gives 1/2400 per sample.
         _limiterReleasePerSample = (float)(1.0 / (_sampleRate * releaseSeconds));
-        _lufsMeter.Configure(_momentaryWindowMs, _shortTermWindowMs, _lufsStepWindowMs, reset: true);
+        _lufsMeter.Configure(_momentaryWindowMs, _shortTermWindowMs, _lufsStepWindowMs, preserveHistory: false);
 
         _targetGain = Math.Clamp(_targetGain, _minGainLinear, _maxGainLinear);
         _currentGain = Math.Clamp(_currentGain, _minGainLinear, _maxGainLinear);
