@@ -60,7 +60,6 @@ public sealed class WebSocketServer : IDisposable
     {
         var uri = new Uri(location);
         _listener = new TcpListener(IPAddress.Parse(uri.Host), uri.Port);
-        _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
     }
 
     public void Start(Action<IWebSocketConnection> config)
