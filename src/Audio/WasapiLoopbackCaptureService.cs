@@ -145,21 +145,13 @@ public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
     /// </summary>
     private static Process? FindPlayerProcess()
     {
-        var processes = Process.GetProcessesByName(PlayerProcessName);
-        Process? root = null;
-        foreach (var process in processes.OrderBy(StartTimeOrMax))
+        var processes = Process.GetProcessesByName(PlayerProcessName).OrderBy(StartTimeOrMax).ToList();
+        foreach (var other in processes.Skip(1))
         {
-            if (root is null)
-            {
-                root = process;
-            }
-            else
-            {
-                process.Dispose();
-            }
+            other.Dispose();
         }
 
-        return root;
+        return processes.FirstOrDefault();
     }
 
     private static DateTime StartTimeOrMax(Process process)
