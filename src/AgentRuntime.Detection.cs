@@ -20,7 +20,7 @@ public sealed partial class AgentRuntime
             }
         }
 
-        var processes = Process.GetProcessesByName("Spotify");
+        var processes = Process.GetProcessesByName(Audio.WasapiLoopbackCaptureService.PlayerProcessName);
         var detected = processes.Length > 0;
         foreach (var process in processes)
         {

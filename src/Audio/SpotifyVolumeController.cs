@@ -9,8 +9,6 @@ namespace SpotifyJukeboxAgent.Audio;
 /// </summary>
 public sealed class SpotifyVolumeController
 {
-    private const string PlayerProcessName = "Spotify";
-
     private readonly object _gate = new();
     private readonly Dictionary<int, float> _savedVolumes = new();
 
@@ -30,7 +28,7 @@ public sealed class SpotifyVolumeController
 
                 volume.Volume = level;
             });
-            Console.WriteLine($"[Volume] {count} session(s) of {PlayerProcessName} set to {level * 100f:F0}%.");
+            Console.WriteLine($"[Volume] {count} session(s) of {WasapiLoopbackCaptureService.PlayerProcessName} set to {level * 100f:F0}%.");
             return count > 0;
         }
     }
@@ -52,7 +50,7 @@ public sealed class SpotifyVolumeController
                 }
             });
             _savedVolumes.Clear();
-            Console.WriteLine($"[Volume] {count} session(s) of {PlayerProcessName} restored.");
+            Console.WriteLine($"[Volume] {count} session(s) of {WasapiLoopbackCaptureService.PlayerProcessName} restored.");
         }
     }
 
@@ -61,7 +59,7 @@ public sealed class SpotifyVolumeController
         try
         {
             var playerIds = new HashSet<int>();
-            foreach (var process in Process.GetProcessesByName(PlayerProcessName))
+            foreach (var process in Process.GetProcessesByName(WasapiLoopbackCaptureService.PlayerProcessName))
             {
                 playerIds.Add(process.Id);
                 process.Dispose();

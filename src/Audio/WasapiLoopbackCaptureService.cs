@@ -15,7 +15,10 @@ namespace SpotifyJukeboxAgent.Audio;
 /// </summary>
 public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
 {
-    private const string PlayerProcessName = "Spotify";
+    /// <summary>
+    /// The music player's process name, which the volume control and detection look up too.
+    /// </summary>
+    internal const string PlayerProcessName = "Spotify";
     private const int SampleRate = 48000;
     private const int Channels = 2;
     /// <summary>
@@ -34,6 +37,10 @@ public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
     private readonly float[] _historyMid = new float[HistoryFrames];
     private long _framesSeen;
     private float _lastGain;
+    /// <summary>
+    /// How many samples GainController's limiter holds back: its look-ahead length minus one.
+    /// </summary>
+    private volatile int _limiterDelay;
 
     private Thread? _thread;
     private volatile bool _stopRequested;
@@ -49,6 +56,7 @@ public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
     public WasapiLoopbackCaptureService(LufsSettings settings)
     {
         _gain = new GainController(settings);
+        UpdateLimiterDelay();
     }
 
     public bool IsCapturing
@@ -81,7 +89,18 @@ public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
 
     public void SetCompensatoryGain(float gainLinear) => _gain.SetCompensatoryGain(gainLinear);
 
-    public IReadOnlyList<RuntimeSettingChange> UpdateRuntimeSettings(RuntimeAudioSettingsPatch patch) => _gain.UpdateParameters(patch);
+    public IReadOnlyList<RuntimeSettingChange> UpdateRuntimeSettings(RuntimeAudioSettingsPatch patch)
+    {
+        var changes = _gain.UpdateParameters(patch);
+        UpdateLimiterDelay();
+        return changes;
+    }
+
+    private void UpdateLimiterDelay()
+    {
+        var lookAheadSamples = Math.Max(1, (int)Math.Round(SampleRate * _gain.GetSnapshot().LookAheadMs / 1000.0));
+        _limiterDelay = lookAheadSamples - 1;
+    }
 
     public RuntimeAudioSettingsSnapshot GetRuntimeSettingsSnapshot()
         => _gain.GetSnapshot() with { CurrentGainDb = _gain.CurrentTotalGainDb, MomentaryLufs = _gain.MomentaryLufs };
@@ -357,9 +376,7 @@ public sealed class WasapiLoopbackCaptureService : IAudioCaptureService
             _historyMid[slot] = mid[i] = (_historyLeft[slot] + _historyRight[slot]) * 0.5f;
         }
 
-        // GainController's limiter returns each sample one look-ahead length minus one later.
-        var lookAheadSamples = Math.Max(1, (int)Math.Round(SampleRate * _gain.GetSnapshot().LookAheadMs / 1000.0));
-        var delay = lookAheadSamples - 1;
+        var delay = _limiterDelay;
         _gain.Process(mid);
 
         var pcm = new short[frames * Channels];
