@@ -165,8 +165,13 @@ public class JobTests
             Click(form, "startButton");
             Assert.Contains("Diffusion : en cours", status.Text);
             Assert.Contains("Source audio : Spotify (PID " + player.Id + ")", status.Text);
+            Assert.True(WaitUntil(() => { Application.DoEvents(); return runtime.LatestSharedSpectrum.Count > 0; }));
+            WaitUntil(() => { Application.DoEvents(); return false; }, 300);
+            var repainted = false;
+            Descendants(form).OfType<SmoothAudioVisualizerControl>().Single().Invalidated += (_, _) => repainted = true;
             Click(form, "stopButton");
             Assert.Contains("Diffusion : arretee", status.Text);
+            Assert.True(WaitUntil(() => { Application.DoEvents(); return repainted; }, 1000));
         }
         finally
         {
@@ -251,6 +256,9 @@ public class JobTests
     }
 
     private static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+    private static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
 
     private static void Click(Form form, string name)
     {

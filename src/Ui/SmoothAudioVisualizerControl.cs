@@ -16,6 +16,7 @@ public sealed class SmoothAudioVisualizerControl : Control
     private readonly object _barsGate = new();
     private float[] _targetBars = Array.Empty<float>();
     private float[] _displayBars = Array.Empty<float>();
+    private bool _barsReallocated;
 
     public SmoothAudioVisualizerControl()
     {
@@ -81,6 +82,9 @@ public sealed class SmoothAudioVisualizerControl : Control
                 return;
             }
 
+            // Reallocated bars jumped to zero with no step left to ease, so they repaint here.
+            changed = _barsReallocated;
+            _barsReallocated = false;
             for (var i = 0; i < _displayBars.Length; i++)
             {
                 var current = _displayBars[i];
@@ -127,6 +131,7 @@ public sealed class SmoothAudioVisualizerControl : Control
 
         _targetBars = new float[count];
         _displayBars = new float[count];
+        _barsReallocated = true;
     }
 
     protected override void OnPaint(PaintEventArgs e)
