@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
 # Starts the agent with its stand-ins: builds what is missing, adds the relay host line, starts the
-# relay stand-in and the stand-in music player, then the agent (under xvfb-run when there is no
-# display); ends what it started when the agent exits.
+# relay stand-in and the stand-in music player, then the agent through the Mono copy named after it
+# (under xvfb-run when there is no display); ends what it started when the agent exits.
 # Usage: bash stubs/start.sh [file.wav the player plays] [client build file the relay offers]
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 cd "$root"
-[ -x stubs/build/Spotify ] || bash stubs/audio/build.sh
+[ -x stubs/build/Spotify ] && [ -x stubs/build/SpotifyJukeboxAgent ] || bash stubs/audio/build.sh
 grep -q "relay.example" /etc/hosts || echo "127.0.0.1 relay.example" >> /etc/hosts
 dotnet build SpotifyJukeboxAgent.slnx -nologo -v q
 exe="$root/src/bin/Debug/net48/SpotifyJukeboxAgent.exe"
@@ -21,7 +21,7 @@ sleep 1
 cd src
 export LD_LIBRARY_PATH="$root/stubs/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 if [ -n "${DISPLAY:-}" ]; then
-  mono "$exe"
+  "$root/stubs/build/SpotifyJukeboxAgent" "$exe"
 else
-  xvfb-run -a -s "-screen 0 1280x900x24" mono "$exe"
+  xvfb-run -a -s "-screen 0 1280x900x24" "$root/stubs/build/SpotifyJukeboxAgent" "$exe"
 fi
