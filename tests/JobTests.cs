@@ -34,7 +34,7 @@ public class JobTests
 
             using var socket = await ConnectAsync("ws://127.0.0.1:8080");
             Assert.True(WaitUntil(() => runtime.ConnectedModCount == 1));
-            Assert.Contains("[IPC] client connected from 127.0.0.1", logBuffer.Snapshot());
+            Assert.True(WaitUntil(() => logBuffer.Snapshot().Contains("[IPC] client connected from 127.0.0.1")));
         }
         finally
         {
@@ -107,6 +107,7 @@ public class JobTests
             Assert.Equal(0.02f, PlayerSessionVolume(player.Id), 3);
 
             Assert.InRange(RmsDb(ReceiveLeftChannel(relay, uuid, UdpStreamerFormat.Stereo, 3.0)), -19.0, -17.0);
+            Assert.InRange(runtime.LatestSharedSpectrum.Max(), 0.6f, 1f);
             await ExchangeAsync(socket, "{\"action\":\"update_settings\",\"params\":{\"target_lufs\":-14}}");
             Assert.InRange(RmsDb(ReceiveLeftChannel(relay, uuid, UdpStreamerFormat.Stereo, 2.0)), -15.0, -13.0);
 
@@ -135,6 +136,12 @@ public class JobTests
         form.Show();
         Application.DoEvents();
         var message = Find<Label>(form, "messageLabel");
+        var visualizer = Descendants(form).OfType<SmoothAudioVisualizerControl>().Single();
+        using (var shot = new Bitmap(visualizer.Width, visualizer.Height))
+        {
+            visualizer.DrawToBitmap(shot, new Rectangle(Point.Empty, shot.Size));
+            Assert.Equal(visualizer.BackColor.ToArgb(), shot.GetPixel(2, 2).ToArgb());
+        }
 
         var grid = Find<DataGridView>(form, "paramsGrid");
         Assert.Equal("spotify_volume", grid.Rows[0].Cells[1].Value);
@@ -168,7 +175,7 @@ public class JobTests
             Assert.True(WaitUntil(() => { Application.DoEvents(); return runtime.LatestSharedSpectrum.Count > 0; }));
             WaitUntil(() => { Application.DoEvents(); return false; }, 300);
             var repainted = false;
-            Descendants(form).OfType<SmoothAudioVisualizerControl>().Single().Invalidated += (_, _) => repainted = true;
+            visualizer.Invalidated += (_, _) => repainted = true;
             Click(form, "stopButton");
             Assert.Contains("Diffusion : arretee", status.Text);
             Assert.True(WaitUntil(() => { Application.DoEvents(); return repainted; }, 1000));

@@ -138,7 +138,6 @@ public sealed class SmoothAudioVisualizerControl : Control
     {
         base.OnPaint(e);
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        e.Graphics.Clear(Color.Transparent);
 
         var bounds = ClientRectangle;
         if (bounds.Width <= 8 || bounds.Height <= 8)
@@ -217,9 +216,9 @@ public sealed class SmoothAudioVisualizerControl : Control
 
     private static GraphicsPath RoundedRect(RectangleF bounds, float radius)
     {
-        // Radius is capped at half the shorter side so the four arcs never cross on thin or short
-        // bars.
-        var diameter = Math.Clamp(radius, 1f, Math.Min(bounds.Width, bounds.Height) / 2f) * 2f;
+        // Radius is at least 1 but capped at half the shorter side, even below 1, so the four arcs
+        // never cross on thin or short bars.
+        var diameter = Math.Min(Math.Max(radius, 1f), Math.Min(bounds.Width, bounds.Height) / 2f) * 2f;
         var path = new GraphicsPath();
         path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
         path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);

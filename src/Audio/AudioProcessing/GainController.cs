@@ -593,10 +593,11 @@ public sealed class GainController
 
         _targetGain = Math.Clamp(_targetGain, _minGainLinear, _maxGainLinear);
         _currentGain = Math.Clamp(_currentGain, _minGainLinear, _maxGainLinear);
-        // With dynamic leveling off, gain snaps to the manual value without smoothing.
+        // With dynamic leveling off, gain snaps without smoothing to the manual value less the
+        // compensatory gain, as each block sets it.
         if (!_dynamicEnabled)
         {
-            _targetGain = _manualGainLinear;
+            _targetGain = Math.Clamp(_manualGainLinear / _compensatoryGain, _minGainLinear, _maxGainLinear);
             _currentGain = _targetGain;
         }
     }

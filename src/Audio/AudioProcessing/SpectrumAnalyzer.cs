@@ -108,7 +108,9 @@ internal sealed class SpectrumAnalyzer
             {
                 var real = _fft[bin].X;
                 var imaginary = _fft[bin].Y;
-                var magnitude = MathF.Sqrt((real * real) + (imaginary * imaginary)) / (FftSize / 2f);
+                // NAudio's forward FFT already divides by FftSize, so doubling gives the one-sided
+                // amplitude.
+                var magnitude = MathF.Sqrt((real * real) + (imaginary * imaginary)) * 2f;
                 energySum += magnitude;
                 count++;
             }
