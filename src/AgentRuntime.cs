@@ -163,8 +163,8 @@ public sealed partial class AgentRuntime : IDisposable
         {
             // Cuts any "+metadata" suffix from the informational version, e.g. "1.4.0+abc123"
             // gives "1.4.0".
-            var cleaned = informational.IndexOf('+');
-            return cleaned >= 0 ? informational[..cleaned] : informational;
+            var metadataStart = informational.IndexOf('+');
+            return metadataStart >= 0 ? informational[..metadataStart] : informational;
         }
 
         var version = assembly.GetName().Version;

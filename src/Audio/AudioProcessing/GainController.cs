@@ -466,7 +466,7 @@ public sealed class GainController
         // Silence is judged on the compensated block RMS against the RMS equivalent of the
         // measurement floor.
         var isSilent = blockRms * _compensatoryGain <= _silenceRmsThresholdLinear;
-        var sourceMomentaryAboveFloor = false;
+        var sourceAboveFloor = false;
         var measuredSourceLufs = double.NaN;
 
         // Loudness is compared in compensated terms, matching what the public LUFS properties
@@ -480,16 +480,16 @@ public sealed class GainController
 
         if (!isSilent && double.IsFinite(sourceMomentaryLufs) && sourceMomentaryLufs >= _measurementFloorLufs)
         {
-            sourceMomentaryAboveFloor = true;
+            sourceAboveFloor = true;
             measuredSourceLufs = sourceMomentaryLufs;
         }
         else if (!isSilent && double.IsFinite(sourceShortTermLufs) && sourceShortTermLufs >= _measurementFloorLufs)
         {
-            sourceMomentaryAboveFloor = true;
+            sourceAboveFloor = true;
             measuredSourceLufs = sourceShortTermLufs;
         }
 
-        if (sourceMomentaryAboveFloor)
+        if (sourceAboveFloor)
         {
             _silenceDurationSeconds = 0.0;
             // Example: target -14 LUFS and measured -20 LUFS gives +6 dB, then clamped to
