@@ -31,8 +31,8 @@ public sealed partial class AgentRuntime : IDisposable
     private readonly UpdateSettings _updateSettings;
     private readonly string _clientVersion;
 
-    private string _relayHost = "relay.example";
-    private int _relayPort = 24444;
+    private string _relayHost = UdpStreamer.DefaultRelayHost;
+    private int _relayPort = UdpStreamer.DefaultRelayPort;
     private RelayProbeResult _relayProbe;
     private DateTime _lastRelayProbeUtc;
     private string? _playerUuid;
@@ -145,7 +145,7 @@ public sealed partial class AgentRuntime : IDisposable
         // The probe in the constructor is synchronous with a null timeout, so startup waits on it
         // before the IPC server starts listening.
         _ipc = new FleckWebSocketServer(_orchestrator, "ws://127.0.0.1:8080");
-        _relayProbe = RelayConnectivityChecker.Probe("relay.example", 8082, 24444, null);
+        _relayProbe = RelayConnectivityChecker.Probe(UdpStreamer.DefaultRelayHost, 8082, UdpStreamer.DefaultRelayPort, null);
         _lastRelayProbeUtc = DateTime.UtcNow;
         RelayConnectivityChecker.LogResult(_relayProbe);
         _ipc.Start();
@@ -176,8 +176,8 @@ public sealed partial class AgentRuntime : IDisposable
     {
         // Blank hosts and non-positive ports fall back to the default relay and port 24444; a
         // blank UUID is stored as null.
-        var normalizedHost = string.IsNullOrWhiteSpace(relayHost) ? "relay.example" : relayHost.Trim();
-        var normalizedPort = relayPort <= 0 ? 24444 : relayPort;
+        var normalizedHost = string.IsNullOrWhiteSpace(relayHost) ? UdpStreamer.DefaultRelayHost : relayHost.Trim();
+        var normalizedPort = relayPort <= 0 ? UdpStreamer.DefaultRelayPort : relayPort;
         var normalizedPlayerUuid = string.IsNullOrWhiteSpace(playerUuid) ? null : playerUuid.Trim();
 
         lock (_stateGate)

@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using Fleck;
 using SpotifyJukeboxAgent.Core;
 using SpotifyJukeboxAgent.Media;
+using SpotifyJukeboxAgent.Network;
 
 namespace SpotifyJukeboxAgent.Ipc;
 
@@ -66,8 +67,8 @@ public sealed class FleckWebSocketServer : IDisposable
     /// These are the only destination ever passed to Start; the game cannot choose the address or
     /// port.
     /// </summary>
-    private const string RelayTargetHost = "relay.example";
-    private const int RelayTargetPort = 24444;
+    private const string RelayTargetHost = UdpStreamer.DefaultRelayHost;
+    private const int RelayTargetPort = UdpStreamer.DefaultRelayPort;
     /// <summary>
     /// Case-insensitive matching lets "Action" or "ACTION" bind as well as the snake_case names.
     /// </summary>

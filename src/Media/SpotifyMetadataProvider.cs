@@ -63,7 +63,7 @@ public sealed class SpotifyMetadataProvider : IDisposable
     {
         try
         {
-            foreach (var process in Process.GetProcessesByName("Spotify"))
+            foreach (var process in Process.GetProcessesByName(Audio.WasapiLoopbackCaptureService.PlayerProcessName))
             {
                 using (process)
                 {

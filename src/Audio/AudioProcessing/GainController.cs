@@ -568,7 +568,7 @@ public sealed class GainController
 
         _manualGainLinear = ToLinear(_manualGainDb);
         _minGainLinear = ToLinear(_minGainDb);
-        _maxGainLinear = Math.Pow(10.0, _maxGainDb / 20.0);
+        _maxGainLinear = ToLinear(_maxGainDb);
         // Converts the LUFS floor to a mean square by inverting the -0.691 offset, then to RMS for
         // comparison with the block RMS.
         _silenceRmsThresholdLinear = Math.Sqrt(ToMeanSquareFromLufs(_measurementFloorLufs));
