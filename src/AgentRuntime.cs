@@ -128,7 +128,7 @@ public sealed partial class AgentRuntime : IDisposable
         _updateSettings = settings.Update ?? new UpdateSettings();
         _clientVersion = ResolveClientVersion();
         _capture = new WasapiLoopbackCaptureService(settings.Audio);
-        // 96000 is handed to the Opus encoder as its constructor value.
+        // The Opus bitrate, 96 kbit/s.
         _encoder = new ConcentusOpusEncoder(96000);
         _streamer = new UdpStreamer();
         _spotifyVolume = new SpotifyVolumeController();
@@ -157,7 +157,7 @@ public sealed partial class AgentRuntime : IDisposable
     {
         var assembly = typeof(AgentRuntime).Assembly;
 
-        var informational = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
         if (!string.IsNullOrWhiteSpace(informational))
         {

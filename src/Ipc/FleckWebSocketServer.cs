@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Fleck;
+using SpotifyJukeboxAgent.Configuration;
 using SpotifyJukeboxAgent.Core;
 using SpotifyJukeboxAgent.Media;
 using SpotifyJukeboxAgent.Network;
@@ -201,7 +202,7 @@ public sealed class FleckWebSocketServer : IDisposable
                     _orchestrator.SetStereoRequested(stereoRequested);
                     // A null or blank UUID is passed on as-is and ends up as Guid.Empty in the UDP
                     // header.
-                    _orchestrator.Start(RelayTargetHost, RelayTargetPort, resolvedUuid!);
+                    _orchestrator.Start(RelayTargetHost, RelayTargetPort, resolvedUuid);
                     Reply(socket, "ok", $"streaming to {RelayTargetHost}:{RelayTargetPort} ({(stereoRequested ? "stereo" : "mono")})");
                     break;
                 }
@@ -226,10 +227,10 @@ public sealed class FleckWebSocketServer : IDisposable
                         return;
                     }
 
-                    SpotifyJukeboxAgent.Configuration.RuntimeAudioSettingsPatch? patch;
+                    RuntimeAudioSettingsPatch? patch;
                     try
                     {
-                        patch = JsonSerializer.Deserialize<SpotifyJukeboxAgent.Configuration.RuntimeAudioSettingsPatch>(payload.Params.Value.GetRawText(), JsonOptions);
+                        patch = JsonSerializer.Deserialize<RuntimeAudioSettingsPatch>(payload.Params.Value.GetRawText(), JsonOptions);
                     }
                     catch (JsonException ex)
                     {

@@ -93,14 +93,13 @@ public sealed class RelayUpdateChecker
 
         // Zero or negative port settings mean 8082.
         var updatePort = _settings.RelayUpdateWsPort <= 0 ? 8082 : _settings.RelayUpdateWsPort;
-        var hostRaw = _relayHost;
 
         // A host that already carries a ws or wss scheme is used as-is, keeping its own port and
         // path.
-        if (hostRaw.StartsWith("ws://", StringComparison.OrdinalIgnoreCase)
-            || hostRaw.StartsWith("wss://", StringComparison.OrdinalIgnoreCase))
+        if (_relayHost.StartsWith("ws://", StringComparison.OrdinalIgnoreCase)
+            || _relayHost.StartsWith("wss://", StringComparison.OrdinalIgnoreCase))
         {
-            if (Uri.TryCreate(hostRaw, UriKind.Absolute, out var parsed)
+            if (Uri.TryCreate(_relayHost, UriKind.Absolute, out var parsed)
                 && (parsed.Scheme == "ws" || parsed.Scheme == "wss"))
             {
                 return parsed;
@@ -109,7 +108,7 @@ public sealed class RelayUpdateChecker
             return null;
         }
 
-        if (!Uri.TryCreate($"ws://{hostRaw}", UriKind.Absolute, out var parsedHost))
+        if (!Uri.TryCreate($"ws://{_relayHost}", UriKind.Absolute, out var parsedHost))
             return null;
 
         var finalPort = parsedHost.IsDefaultPort ? updatePort : parsedHost.Port;

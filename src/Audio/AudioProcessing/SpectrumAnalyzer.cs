@@ -69,8 +69,7 @@ internal sealed class SpectrumAnalyzer
         var tail = _ringWriteIndex;
         for (var i = 0; i < FftSize; i++)
         {
-            var value = _ring[tail] * _window[i];
-            _fft[i].X = value;
+            _fft[i].X = _ring[tail] * _window[i];
             _fft[i].Y = 0f;
             tail++;
             if (tail >= FftSize)
@@ -85,8 +84,7 @@ internal sealed class SpectrumAnalyzer
         // Keeps the top band below Nyquist, 23999 Hz at 48000 Hz; with 18000 Hz as the limit it
         // has no effect.
         var maxFrequencyClamped = MathF.Min(MaxFrequencyHz, (SampleRate / 2f) - 1f);
-        var minFrequency = MinFrequencyHz;
-        var frequencyRatio = maxFrequencyClamped / minFrequency;
+        var frequencyRatio = maxFrequencyClamped / MinFrequencyHz;
         for (var bandIndex = 0; bandIndex < LogBandCount; bandIndex++)
         {
             var t0 = bandIndex / (float)LogBandCount;
@@ -94,8 +92,8 @@ internal sealed class SpectrumAnalyzer
 
             // Band edges are geometric: band k spans 35*(18000/35)^(k/24) to
             // 35*(18000/35)^((k+1)/24) Hz.
-            var f0 = minFrequency * MathF.Pow(frequencyRatio, t0);
-            var f1 = minFrequency * MathF.Pow(frequencyRatio, t1);
+            var f0 = MinFrequencyHz * MathF.Pow(frequencyRatio, t0);
+            var f1 = MinFrequencyHz * MathF.Pow(frequencyRatio, t1);
 
             // Bin 0 (DC) is skipped, and each band covers at least one bin, so narrow low bands
             // are never empty.
@@ -121,8 +119,7 @@ internal sealed class SpectrumAnalyzer
             // Maps -120 dB to 0 and 0 dB to 1, clamped.
             var normalized = Math.Clamp((db - NoiseFloorDb) / -NoiseFloorDb, 0f, 1f);
             // Exponent below 1 lifts quiet bands so they stay visible.
-            var gamma = MathF.Pow(normalized, 0.6f);
-            bands[bandIndex] = gamma;
+            bands[bandIndex] = MathF.Pow(normalized, 0.6f);
         }
 
         return bands;
