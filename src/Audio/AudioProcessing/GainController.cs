@@ -457,8 +457,7 @@ public sealed class GainController
 
         if (!_dynamicEnabled)
         {
-            var manualDb = Math.Clamp(_manualGainDb - compensationDb, _minGainDb, _maxGainDb);
-            _targetGain = ToLinear(manualDb);
+            _targetGain = ManualTargetGain_NoLock();
             _currentGain = _targetGain;
             return;
         }
@@ -593,13 +592,22 @@ public sealed class GainController
 
         _targetGain = Math.Clamp(_targetGain, _minGainLinear, _maxGainLinear);
         _currentGain = Math.Clamp(_currentGain, _minGainLinear, _maxGainLinear);
-        // With dynamic leveling off, gain snaps without smoothing to the manual value less the
-        // compensatory gain, as each block sets it.
+        // With dynamic leveling off, gain snaps without smoothing to the manual value, as each
+        // block sets it.
         if (!_dynamicEnabled)
         {
-            _targetGain = Math.Clamp(_manualGainLinear / _compensatoryGain, _minGainLinear, _maxGainLinear);
+            _targetGain = ManualTargetGain_NoLock();
             _currentGain = _targetGain;
         }
+    }
+
+    /// <summary>
+    /// The gain with dynamic leveling off: the manual value less the compensatory gain, within
+    /// MinGain..MaxGain.
+    /// </summary>
+    private double ManualTargetGain_NoLock()
+    {
+        return Math.Clamp(_manualGainLinear / _compensatoryGain, _minGainLinear, _maxGainLinear);
     }
 
     private static double ToLinear(double db)
